@@ -5,7 +5,7 @@ using SelsaRo.U8.Framework.ServiceMarkable;
 
 namespace UFIDA.U8.Framework.MultiDownloadService {
     [ServiceVisibleAttribute(true)]
-    public class MultiFileDownloader {
+    public class MultiFileDownloader : IMultiDownloadServiceCode {
         #region IMultiDownloadServiceCode 成员
 
         //根目录

@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace UFIDA.U8.Framework.MultiDownloadService
 {
-	internal static class PathInfo
+	public static class PathInfo
 	{		
 		public static string ProductPath{
 			get{
