@@ -122,7 +122,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                     fileInfoDs = Functions.GetDataSetFromXml(strServerPatchFilesInfo);
                 }
 
-                Dictionary<string, string> dicFromClient = new Dictionary<string, string>();
+                Dictionary<string, string> dicFromClient = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 DataTable clientPatchInfo = GetPatchFileInfoSrv.GetPatchFilesInfoFromClient(dicFromClient);
                 if (clientPatchInfo != null)
                 {
@@ -140,26 +140,23 @@ namespace peldavik.U8.IntelInstall.Patchsync
                     {
                         // 服务端返回的补丁同步文件信息
                         DataTable dtSync = fileInfoDs.Tables[0];
-                        // Server rows get "false" only inside the loop below. SyncUnloadPatch
-                        // treats only rows whose bFromClient is "false" as the server's file list.
+                        // Every server row gets "false" in the loop below. SyncUnloadPatch treats
+                        // only rows whose bFromClient is "false" as the server's file list.
                         dtSync.Columns.Add("bFromClient");
                         string strPath = string.Empty;
                         // 检查服务端补丁文件同步信息表里的pach是否有时客户端的文件
-                        if (dicFromClient.Count > 0)
+                        foreach (DataRow rowNonIntercept in dtSync.Rows)
                         {
-                            foreach (DataRow rowNonIntercept in dtSync.Rows)
+                            strPath = rowNonIntercept["cPath"].ToString();
+                            rowNonIntercept["bFromClient"] = "false";
+                            if (dicFromClient.ContainsKey(strPath))
                             {
-                                strPath = rowNonIntercept["cPath"].ToString();
-                                rowNonIntercept["bFromClient"] = "false";
-                                if (dicFromClient.ContainsKey(strPath))
-                                {
-                                    // A server row that also appears in the client list is forced
-                                    // to be non-interceptable, so it is downloaded to temp.
-                                    // Marking it "used" stops the client row from being appended
-                                    // again.
-                                    rowNonIntercept["cIsNotIntercept"] = "true";
-                                    dicFromClient[strPath] = "used";
-                                }
+                                // A server row that also appears in the client list is forced
+                                // to be non-interceptable, so it is downloaded to temp.
+                                // Marking it "used" stops the client row from being appended
+                                // again.
+                                rowNonIntercept["cIsNotIntercept"] = "true";
+                                dicFromClient[strPath] = "used";
                             }
                         }
 
