@@ -79,7 +79,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 {
                     if (Functions.IsTempDirExistFiles())
                     {
-                        object val = Functions.GetRegistryValue("SOFTWARE\\Ufsoft\\WF\\V8.700\\Install\\SmartGuid", "patchFileCopySuccess");
+                        object val = Functions.GetRegistryValue("SOFTWARE\\Selsaro\\WF\\V8.700\\Install\\SmartGuid", "patchFileCopySuccess");
                         int copySuccess = val == null ? 0 : Convert.ToInt32(val);
                         if (copySuccess == 0)
                         {
@@ -114,10 +114,10 @@ namespace peldavik.U8.IntelInstall.Patchsync
                                     index++;
                                     if (index > 2)
                                     {
-                                        if (!ServiceCallSrv.WriteRegistry("SOFTWARE\\Ufsoft\\WF\\V8.700\\Install\\SmartGuid", "SmartClient", Guid.NewGuid().ToString(), out errMsg))
+                                        if (!ServiceCallSrv.WriteRegistry("SOFTWARE\\Selsaro\\WF\\V8.700\\Install\\SmartGuid", "SmartClient", Guid.NewGuid().ToString(), out errMsg))
                                         {
                                             Trace.WriteLine("恢复补丁同步的初始环境,写入注册表错误:" + errMsg);
-                                            errMsg += "清空注册表路径HKEY_LOCAL_MACHINE\\SOFTWARE\\Ufsoft\\WF\\V8.700\\Install\\SmartGuid项SmartClient的值；\n";
+                                            errMsg += "清空注册表路径HKEY_LOCAL_MACHINE\\SOFTWARE\\Selsaro\\WF\\V8.700\\Install\\SmartGuid项SmartClient的值；\n";
                                         }
                                         errMsg = "补丁同步环境出现了问题，并且尝试恢复补丁同步的初始环境失败，请按以下步骤手工恢复：\n";
                                         errMsg += string.Format("删除目录{0}下所有文件；\n", tempDir);
