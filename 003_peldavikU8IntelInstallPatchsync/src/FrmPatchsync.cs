@@ -52,9 +52,15 @@ namespace peldavik.U8.IntelInstall.Patchsync
             backgroundWorker1.RunWorkerAsync();
         }
 
+        // 提示信息由窗体线程设置，后台线程不能直接操作控件
+        private void SetSyncInfo(string strInfo)
+        {
+            Invoke(new Action(() => lblSyncInfo.Text = strInfo));
+        }
+
         private void ShowSyncInfoAndReportProgress(string strInfo, int percent)
         {
-            lblSyncInfo.Text = strInfo;
+            SetSyncInfo(strInfo);
             backgroundWorker1.ReportProgress(percent);
         }
 
@@ -396,7 +402,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
         {
             errMsg = string.Empty;
             Trace.WriteLine("SyncUnableInterceptPatchFiles begin");
-            lblSyncInfo.Text = "SyncUnableInterceptPatchFiles begin";
+            SetSyncInfo("SyncUnableInterceptPatchFiles begin");
             // 构造无法被拦截的文件数据源
             DataRow[] rows;
             if (Functions.IsSmartClient())
@@ -411,7 +417,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
             }
             List<DataRow> lstRow = new List<DataRow>();
             Trace.WriteLine("服务端无法拦截的文件个数：" + rows.Count().ToString());
-            lblSyncInfo.Text = "服务端无法拦截的文件个数：" + rows.Count().ToString();
+            SetSyncInfo("服务端无法拦截的文件个数：" + rows.Count().ToString());
             if (rows.Count() > 0)
             {
                 List<string> lstExclude = new List<string>();
@@ -431,7 +437,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
 
                 // 把文件同步到temp目录，而且只下载无法拦截的文件
                 Trace.WriteLine("开始下载无法拦截的文件到临时目录");
-                lblSyncInfo.Text = "开始下载无法拦截的文件到临时目录";
+                SetSyncInfo("开始下载无法拦截的文件到临时目录");
                 ServiceCallSrv.Begin();
                 foreach (DataRow fileInfo in rows)
                 {
@@ -444,7 +450,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         continue;
                     }
                     Trace.WriteLine("strServerFilePath:" + strPath);
-                    lblSyncInfo.Text = "strServerFilePath:" + strPath;
+                    SetSyncInfo("strServerFilePath:" + strPath);
 
                     if (dicPath.ContainsKey(strPath))
                     {
