@@ -89,15 +89,23 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         public static bool DownloadFiles(string strAppServer, string folder, out string errMsg, params string[] files)
         {
             errMsg = string.Empty;
-            foreach (string file in files)
+            ServiceCallSrv.Begin();
+            try
             {
-                string relativePath = folder + @"\" + file;
-                if (!ServiceCallSrv.DownloadFileFromU8AppServer(strAppServer, relativePath, GetU8InstallPath() + @"\" + relativePath, false, out errMsg))
+                foreach (string file in files)
                 {
-                    return false;
+                    string relativePath = folder + @"\" + file;
+                    if (!ServiceCallSrv.DownloadFileFromU8AppServer(strAppServer, relativePath, GetU8InstallPath() + @"\" + relativePath, false, out errMsg))
+                    {
+                        return false;
+                    }
                 }
+                return true;
             }
-            return true;
+            finally
+            {
+                ServiceCallSrv.End();
+            }
         }
 
         // 把临时目录下的文件放到安装目录下的相同位置，然后清空临时目录

@@ -88,7 +88,14 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         {
             if (_factory != null)
             {
-                _factory.Abort();
+                try
+                {
+                    _factory.Close();
+                }
+                catch (Exception)
+                {
+                    _factory.Abort();
+                }
             }
             _factory = null;
             _channel = null;
