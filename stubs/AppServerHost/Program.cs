@@ -17,8 +17,8 @@ namespace AppServerHost
         {
             ServiceEndpoint download = ServiceCallSrv.CreateDownloadFactory("localhost").Endpoint;
             ServiceEndpoint patchInfo = new GetAppServerPatchFileInfoSrvClient("localhost").Endpoint;
-            ServiceHost downloadHost = Open(typeof(MultiFileDownloader), typeof(IMultiDownloadServiceCode), download);
-            ServiceHost patchInfoHost = Open(typeof(PatchFileInfoService), typeof(IGetAppServerPatchFileInfoSrv), patchInfo);
+            Open(typeof(MultiFileDownloader), typeof(IMultiDownloadServiceCode), download);
+            Open(typeof(PatchFileInfoService), typeof(IGetAppServerPatchFileInfoSrv), patchInfo);
             Console.WriteLine("install root: " + PathInfo.ProductPath);
             Console.WriteLine("serving " + download.Address.Uri + " and " + patchInfo.Address.Uri + "; Enter or Ctrl+C stops");
             if (Console.ReadLine() == null)
@@ -26,8 +26,8 @@ namespace AppServerHost
                 // No console to read from: run until the process is ended.
                 Thread.Sleep(Timeout.Infinite);
             }
-            downloadHost.Close();
-            patchInfoHost.Close();
+            // Closing the hosts would wait for the sessions of clients that never close their channel.
+            Environment.Exit(0);
         }
 
         static ServiceHost Open(Type service, Type contract, ServiceEndpoint endpoint)
