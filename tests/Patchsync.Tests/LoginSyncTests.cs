@@ -55,6 +55,10 @@ namespace Patchsync.Tests
                 server.Setup(AppServer.Patch2, "UninstallAllFileInfoByPathName");
                 TestHost.SetRegistry(server.Registry, @"SYSTEM\CurrentControlSet\Control\Session Manager", "PendingFileRenameOperations", "x");
                 Assert.Contains("PendingFileRenameOperations", Login(1));
+
+                // The error for a missing file comes last: after a fault, Mono's listener may lose the next connection.
+                var service = peldavik.U8.IntelInstall.Patchsync.Common.ServiceCallSrv.CreateDownloadFactory("localhost").CreateChannel();
+                Assert.Contains("指定的文件不存在", Assert.ThrowsAny<System.ServiceModel.FaultException>(() => service.Download("missing.txt")).Message);
             }
             // No server answers.
             Assert.Matches("errmsg: .+", Login(1));

@@ -125,13 +125,16 @@ namespace Patchsync.Tests
     {
         public const string Patch1 = "SP-870-12-5-001";
         public const string Patch2 = "SP-870-12-6-002";
-        public readonly string Registry = Path.Combine(TestHost.Base, "server-registry");
+        static int count;
+        public readonly string Registry;
         public readonly string Root;
         Process process;
 
         public AppServer()
         {
-            Root = TestHost.NewRoot("server", Registry, "Admin", "SmartClient", "bin", "U8SL");
+            count++;
+            Registry = Path.Combine(TestHost.Base, "server-registry" + count);
+            Root = TestHost.NewRoot("server" + count, Registry, "Admin", "SmartClient", "bin", "U8SL");
             TestHost.Sql(Path.Combine(Root, "SmartClient", "InstallFiles.db"), "create table InstallFilePath(cPath,cType,cDeployType)",
                 "create table RegistryFiles(cPath,cType,cDeployType,cProgName,cProgInterfaceClassID,cInterfaceName)");
             TestHost.Sql(Path.Combine(Root, "SmartClient", "InstalledState.db"), "create table InstalledFiles(cPath,bState)",
