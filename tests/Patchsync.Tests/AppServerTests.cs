@@ -2,7 +2,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Microsoft.Win32;
 using peldavik.U8.IntelInstall.Patchsync;
 using peldavik.U8.IntelInstall.Patchsync.Common;
 using peldavik.U8.IntelInstall.Patchsync.Service;
