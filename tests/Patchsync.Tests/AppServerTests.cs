@@ -18,6 +18,8 @@ namespace Patchsync.Tests
         public AppServerTests(AppServer server)
         {
             this.server = server;
+            // Mono's net.tcp listener may lose a connection opened right after another test closed a channel to it (shared/MONO.md).
+            System.Threading.Thread.Sleep(200);
         }
 
         [Fact]

@@ -13,6 +13,8 @@ namespace Patchsync.Tests
             string output;
             int code = TestHost.Run(out output, Path.Combine(TestHost.Bin, "LoginHost.exe"), registry, "001", "demo", "pass word", "2026-12-14", "localhost", "zh-CN");
             Assert.True(code == exitCode, output);
+            // The login's channels closed as it ended; Mono's net.tcp listener may lose a connection opened right then (shared/MONO.md).
+            System.Threading.Thread.Sleep(200);
             return output;
         }
 
