@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
@@ -16,21 +15,13 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         // 客户端已同步的补丁文件：路径 -> 补丁版本
         public static Dictionary<string, string> GetClientPatchFilesInfoDic()
         {
-            Dictionary<string, string> dic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            DataTable table = new DataTable();
             using (SQLiteConnection connection = DataAccess.Open(DataAccess.PatchSyncDataSource))
-            using (SQLiteCommand command = new SQLiteCommand("select cPath,cPatchVersion from PatchInstalledFiles", connection))
-            using (SQLiteDataReader reader = command.ExecuteReader())
+            using (SQLiteDataAdapter adapter = new SQLiteDataAdapter("select cPath,cPatchVersion from PatchInstalledFiles", connection))
             {
-                while (reader.Read())
-                {
-                    string path = reader["cPath"].ToString();
-                    if (!dic.ContainsKey(path))
-                    {
-                        dic.Add(path, reader["cPatchVersion"].ToString());
-                    }
-                }
+                adapter.Fill(table);
             }
-            return dic;
+            return Functions.ConvertDataRowsToDic(table.Select(), "cPath", "cPatchVersion");
         }
 
         // 客户端第三方补丁文件信息，均为无法拦截的文件
