@@ -30,13 +30,12 @@ namespace AppServerHost
             Environment.Exit(0);
         }
 
-        static ServiceHost Open(Type service, Type contract, ServiceEndpoint endpoint)
+        static void Open(Type service, Type contract, ServiceEndpoint endpoint)
         {
             ServiceHost host = new ServiceHost(service);
             host.AddServiceEndpoint(contract, endpoint.Binding, endpoint.Address.Uri);
             host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             host.Open();
-            return host;
         }
     }
 }
