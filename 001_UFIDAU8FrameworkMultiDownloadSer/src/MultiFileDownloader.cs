@@ -23,6 +23,7 @@ namespace UFIDA.U8.Framework.MultiDownloadService {
                 filePath = PathInfo.GetSystemPath(targetFile);
             else if(PathInfo.IsWindowsDirectory(targetFile))
                 filePath = PathInfo.GetWindowsPath(targetFile);
+            PathInfo.CheckInFolder(targetFile, filePath, RootPath);
             return GetFileAllBytes(filePath, targetFile);
         }
         public Dictionary<string, long> GetFileLength(string targetFile) {
@@ -32,6 +33,7 @@ namespace UFIDA.U8.Framework.MultiDownloadService {
                 filePath = PathInfo.GetSystemPath(targetFile);
             else if(PathInfo.IsWindowsDirectory(targetFile))
                 filePath = PathInfo.GetWindowsPath(targetFile);
+            PathInfo.CheckInFolder(targetFile, filePath, productPath);
             if(File.Exists(filePath)) {
                 FileInfo fileInfo = new FileInfo(filePath);
                 System.DateTime creationFile = File.GetCreationTime(filePath);
@@ -51,6 +53,7 @@ namespace UFIDA.U8.Framework.MultiDownloadService {
                 filePath = PathInfo.GetSystemPath(targetFile);
             else if(PathInfo.IsWindowsDirectory(targetFile))
                 filePath = PathInfo.GetWindowsPath(targetFile);
+            PathInfo.CheckInFolder(targetFile, filePath, productPath);
             return GetFilePartBytes(filePath, offset, length);
         }
 

@@ -65,5 +65,14 @@ namespace UFIDA.U8.Framework.MultiDownloadService
             return false;
         }
 
+        //文件解析后须留在其目录之下：系统目录、Windows目录或rootPath
+        public static void CheckInFolder(string targetFile, string filePath, string rootPath) {
+            string folder = IsSystemDirectory(targetFile) ? System.Environment.SystemDirectory
+                : IsWindowsDirectory(targetFile) ? Path.GetDirectoryName(System.Environment.SystemDirectory) : rootPath;
+            string root = Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(filePath).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new Exception("指定的文件不在其目录之下. 文件名:" + targetFile);
+        }
+
 	}
 }

@@ -34,6 +34,13 @@ namespace Patchsync.Tests
             Assert.Null(service.AutoDownload(@"\U8SL\B.txt", 10, 4));
             Assert.Equal("0123456789", Encoding.ASCII.GetString(service.Download("B.txt")));
             Assert.Null(service.GetFileLength(@"\U8SL\missing.txt"));
+            // A name that leads out of its folder is refused.
+            File.WriteAllText(Path.Combine(TestHost.Base, "outside.txt"), "outside");
+            foreach (System.Action call in new System.Action[] { () => service.Download(@"..\bin\A.dll"),
+                () => service.GetFileLength(@"\..\outside.txt"), () => service.AutoDownload(@"\..\outside.txt", 0, 4) })
+            {
+                Assert.Contains("不在其目录之下", Assert.ThrowsAny<System.ServiceModel.FaultException>(call).Message);
+            }
             ((System.ServiceModel.Channels.IChannel)service).Close();
         }
 
