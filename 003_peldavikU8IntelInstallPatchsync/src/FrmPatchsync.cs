@@ -479,7 +479,8 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         continue;
                     }
                     // cur runs from 0 to 3, which allows at most four attempts. After four
-                    // failures cur is 4 and the file is logged only.
+                    // failures cur is 4 and the sync fails, so the guid stays and the next login
+                    // downloads the file again.
                     int cur = 0;
                     do
                     {
@@ -492,6 +493,8 @@ namespace peldavik.U8.IntelInstall.Patchsync
                     if (cur > 3)
                     {
                         Trace.WriteLine("redownload:" + errMsg);
+                        ServiceCallSrv.End();
+                        return false;
                     }
                     else
                     {
@@ -499,8 +502,6 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         sbPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}'  COLLATE NOCASE;", SqlText(strPath)));
                         sbPatchSyncLastExecuteSql.Add(string.Format("Insert into PatchInstalledFiles(cPath,cPatchVersion,cIsNotIntercept) values('{0}','{1}','{2}');", SqlText(strPath), SqlText(strPatchVersion), SqlText(fileInfo["cIsNotIntercept"])));
                     }
-                    // The row is kept even when its download failed, so it still appears in
-                    // PatchFilesInfo.xml.
                     lstRow.Add(fileInfo);
                 }
                 ServiceCallSrv.End();
@@ -517,8 +518,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 DataSet ds = new DataSet();
                 DataTable fileInfoDt = lstRow.CopyToDataTable<DataRow>();
                 ds.Tables.Add(fileInfoDt);
-                // Failures while writing the file are only traced, and the caller still returns
-                // true.
+                // A failure while writing the file is traced and thrown on, so the sync fails.
                 ConvertDataSetToXMLFile(ds, strPatchFilesInfoPath);
                 Functions.WriteLog();
             }
@@ -543,14 +543,17 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 memoryStream.Seek(0, SeekOrigin.Begin);
                 memoryStream.Read(arr, 0, count);
                 UTF8Encoding utf = new UTF8Encoding();
-                StreamWriter writer = new StreamWriter(xmlFile);
-                writer.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
-                writer.WriteLine(utf.GetString(arr).Trim());
-                writer.Close();
+                using (StreamWriter writer = new StreamWriter(xmlFile))
+                {
+                    writer.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
+                    writer.WriteLine(utf.GetString(arr).Trim());
+                    writer.Close();
+                }
             }
             catch (Exception ex)
             {
                 Trace.WriteLine("将DataSet转换为xml文件异常:" + ex.Message.ToString());
+                throw;
             }
             finally
             {

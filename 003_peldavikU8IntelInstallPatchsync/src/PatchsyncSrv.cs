@@ -117,9 +117,9 @@ namespace peldavik.U8.IntelInstall.Patchsync
                                         if (!ServiceCallSrv.WriteRegistry("SOFTWARE\\Selsaro\\WF\\V8.700\\Install\\SmartGuid", "SmartClient", Guid.NewGuid().ToString(), out errMsg))
                                         {
                                             Trace.WriteLine("恢复补丁同步的初始环境,写入注册表错误:" + errMsg);
-                                            errMsg += "清空注册表路径HKEY_LOCAL_MACHINE\\SOFTWARE\\Selsaro\\WF\\V8.700\\Install\\SmartGuid项SmartClient的值；\n";
+                                            errMsg = "清空注册表路径HKEY_LOCAL_MACHINE\\SOFTWARE\\Selsaro\\WF\\V8.700\\Install\\SmartGuid项SmartClient的值；\n";
                                         }
-                                        errMsg = "补丁同步环境出现了问题，并且尝试恢复补丁同步的初始环境失败，请按以下步骤手工恢复：\n";
+                                        errMsg = "补丁同步环境出现了问题，并且尝试恢复补丁同步的初始环境失败，请按以下步骤手工恢复：\n" + errMsg;
                                         errMsg += string.Format("删除目录{0}下所有文件；\n", tempDir);
                                         errMsg += string.Format("删除文件{0}。", Functions.GetU8InstallPath() + "\\smartclient\\PatchInstalledInfos.db");
                                         extendInfo.Add("errmsg", errMsg);
@@ -154,14 +154,16 @@ namespace peldavik.U8.IntelInstall.Patchsync
 
                 #endregion
 
-                FrmPatchsync frm = new FrmPatchsync(strAccId, strUserID, strPassword, strDateTime, strAppServer, strLanguage, client, serverGuid);
-                var re = frm.ShowDialog();
-                if (DialogResult.No == re)
+                using (FrmPatchsync frm = new FrmPatchsync(strAccId, strUserID, strPassword, strDateTime, strAppServer, strLanguage, client, serverGuid))
                 {
-                    extendInfo.Add("errmsg", frm.ErrMsg);
-                    return false;
+                    var re = frm.ShowDialog();
+                    if (DialogResult.No == re)
+                    {
+                        extendInfo.Add("errmsg", frm.ErrMsg);
+                        return false;
+                    }
+                    return true;
                 }
-                return true;
             }
             catch (Exception ex)
             {

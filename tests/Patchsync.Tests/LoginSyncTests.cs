@@ -47,6 +47,11 @@ namespace Patchsync.Tests
 
                 // A second patch: only its file is downloaded, the rows of unchanged files stay.
                 server.Setup(AppServer.Patch2, "ProgramGetFilinfo", "ProgramGetSmartClientFilinfo");
+                // While the server lacks D.dll the sync fails, so the next login still fetches it.
+                string serverD = Path.Combine(server.Root, "bin", "D.dll");
+                File.Move(serverD, serverD + ".away");
+                Assert.Contains("D.dll", Login(1));
+                File.Move(serverD + ".away", serverD);
                 Login(0);
                 Assert.Equal("kept", File.ReadAllText(Path.Combine(client, "bin", "A.dll")));
                 Assert.Equal("D from the server", File.ReadAllText(Path.Combine(client, "bin", "D.dll")));
