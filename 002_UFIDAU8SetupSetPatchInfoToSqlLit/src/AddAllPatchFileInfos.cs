@@ -138,6 +138,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             // This reads the default value of the install-path key, and a missing key or value
             // throws here. The three path fields below depend on it at construction.
             string FEDPath = FEDCURNode.GetValue("").ToString();
+            FEDCURNode.Close();
             return FEDPath;
         }
 
@@ -850,7 +851,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             foreach (string item in hyconfigfiles)
             {
                 //获取最小版本文件
-
+                myid = "";
                 sql = "select * from installallfilelist a  inner join (select MIN(cpatchversion) as cpatchversion,cpath from installallfilelist group by cpath) b on a.cpatchversion=b.cpatchversion and a.cpath=b.cpath where a.cPatchName=? and a.cFileName=? order by  cIsNewAdd desc,cIsInerfaceChange desc";
                 SQLiteConnection dbConnection = connectToDatabase(m_mypathfilepath);
                 if (dbConnection.State != ConnectionState.Open)
@@ -876,6 +877,12 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
 
                     }
                     reader_select.Close();
+                    // When another patch holds the file's lowest version, this patch has no row
+                    // here, and its rows of the file are left as they are.
+                    if (myid == "")
+                    {
+                        continue;
+                    }
 
                     // The ID is passed as a LIKE pattern with no wildcards, so every row of this
                     // patch and file except the chosen row is deleted. Only one record per kept
@@ -911,6 +918,11 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     dbConnection.Close();
                     dbConnection.Dispose();
 
+                }
+                finally
+                {
+                    tran.Dispose();
+                    dbConnection.Dispose();
                 }
             }
         }
@@ -1133,6 +1145,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     m_return = true;
                 }
             }
+            reader.Close();
+            command.Dispose();
+            dbConnection.Close();
             return m_return;
         }
 
@@ -1159,6 +1174,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     m_return = true;
                 }
             }
+            reader.Close();
+            command.Dispose();
+            dbConnection.Close();
             return m_return;
         }
         public bool IsInNotAddFileContains(string cPath)

@@ -37,6 +37,8 @@ namespace Patchsync.Tests
         public void InstallRecordsThePatchFilesWithTheirFlagsOnce()
         {
             Install(Patch);
+            // The checks against the setup and installed-state databases leave no connection open.
+            Assert.Equal(0, TestHost.OpenHandles("*SmartClient/Install*.db"));
             setup.ProgramGetFilinfo(Patch);
             Assert.Equal(new[] { "A.dll|12-5|1018|True|False|True", "B.txt|12-5|1018|False|False|False", "C.dll|12-5|1018|True|True|False", "R.resources|12-5|1018|False|False|False" },
                 TestHost.Column(Database, "select cFileName,cPatchVersion,cVersionID,cIsNewAdd,cIsInerfaceChange,cIsNotIntercept from InstallAllFileList order by cFileName"));
@@ -53,6 +55,11 @@ namespace Patchsync.Tests
 
             Directory.CreateDirectory(Path.Combine(root, "HY", "Client", "HY_COMMON"));
             File.WriteAllText(Path.Combine(root, "HY", "Client", "HY_COMMON", "Hy_SmartClientCommon.xml"), "<root><keepafterrun><file cfile=\"C.dll\"/></keepafterrun></root>");
+            // While another patch holds C.dll's lowest version, the HY patch's C.dll row stays as it is.
+            Install(Patch);
+            setup.UninstallAllFileInfoByPathName(Hy);
+            Assert.Equal(new[] { "C.dll|12-6" }, TestHost.Column(Database, "select cFileName,cPatchVersion from InstallAllFileList where cPatchName like 'HY-%'"));
+            setup.UninstallAllFileInfoByPathName(Patch);
             setup.UninstallAllFileInfoByPathName(Hy);
             Assert.Equal(new[] { "C.dll|11-5" }, TestHost.Column(Database, "select cFileName,cPatchVersion from InstallAllFileList"));
         }

@@ -80,6 +80,18 @@ namespace Patchsync.Tests
             return Query(database, sql).Rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)).ToArray();
         }
 
+        // How many of this process's file handles are open on files whose path matches pattern (Linux's /proc).
+        public static int OpenHandles(string pattern)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("find", "/proc/" + Process.GetCurrentProcess().Id + "/fd -lname " + pattern);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using (Process process = Process.Start(info))
+            {
+                return process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+            }
+        }
+
         public static ProcessStartInfo StartInfo(string exe, string registry, params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a + "\"")));
