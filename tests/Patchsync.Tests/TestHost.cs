@@ -60,7 +60,10 @@ namespace Patchsync.Tests
             using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + database + ";Version=3;"))
             {
                 connection.Open();
-                foreach (string sql in statements) new SQLiteCommand(sql, connection).ExecuteNonQuery();
+                foreach (string sql in statements)
+                {
+                    using (SQLiteCommand command = new SQLiteCommand(sql, connection)) command.ExecuteNonQuery();
+                }
             }
         }
 
