@@ -1,5 +1,5 @@
-// Part of the app server stand-in: the app server's side of part 003's patch-information
-// contract, answered from the patch list that part 002 records under the install root.
+// Part of the app server stand-in: the app server's side of the client sync's patch-information
+// contract, answered from the patch list that AddAllPatchFileInfos records under the install root.
 using System;
 using System.Data;
 using System.Data.SQLite;

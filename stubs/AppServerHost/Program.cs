@@ -1,5 +1,5 @@
-// Stand-in for the app server, which cannot be had here. It hosts part 001's download service
-// and the patch-information service that part 003's client asks at login, over the install
+// Stand-in for the app server, which cannot be had here. It hosts the download service
+// and the patch-information service that the client sync asks at login, over the install
 // root of its own registry (MONO_REGISTRY_PATH), until Enter or Ctrl+C stops it.
 using System;
 using System.ServiceModel;

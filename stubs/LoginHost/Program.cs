@@ -1,4 +1,4 @@
-// Stand-in for the client's login, which cannot be had here. The real login calls part 003's
+// Stand-in for the client's login, which cannot be had here. The real login calls the client's
 // patch sync before it starts the client; this one calls it with the six values it is given.
 // Usage: LoginHost.exe <account> <user> <password> <date> <app server> <language>
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the server's setup program, which cannot be had here. The real setup calls
-// part 002 while it installs or removes a patch; this one calls the entry point it is named.
+// AddAllPatchFileInfos while it installs or removes a patch; this one calls the entry point it is named.
 // Usage: SetupHost.exe <entry point> <patch name>
 using System;
 using UFIDA.U8.Setup.SetPatchInfoToSqlLite;

@@ -1,5 +1,5 @@
 // Stand-in for the client helper that the server hands out in its SmartClient folder, which
-// cannot be had here. Part 003 downloads it and starts it with "modifyclientenvironment" and
+// cannot be had here. The client sync downloads it and starts it with "modifyclientenvironment" and
 // the login values; this one prints what it was given and ends with 0.
 using System;
 

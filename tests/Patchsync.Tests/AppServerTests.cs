@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Patchsync.Tests
 {
-    // Parts 001 and 003 against the app server stand-in.
+    // The download service and the client sync against the app server stand-in.
     public class AppServerTests : IClassFixture<AppServer>
     {
         readonly AppServer server;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Patchsync.Tests
 {
-    // Part 003's client-side rules that the login sync rests on.
+    // The client sync's rules that the login sync rests on.
     public class CommonTests
     {
         [Fact]

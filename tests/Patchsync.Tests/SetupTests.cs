@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Patchsync.Tests
 {
-    // Part 002 as the server's setup calls it, on this process's install root.
+    // AddAllPatchFileInfos as the server's setup calls it, on this process's install root.
     public class SetupTests
     {
         const string Patch = "SP-870-12-5-001";
