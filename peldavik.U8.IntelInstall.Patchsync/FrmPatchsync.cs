@@ -213,14 +213,14 @@ namespace peldavik.U8.IntelInstall.Patchsync
             // 获取客户端补丁文件信息字典
             Dictionary<string, string> clientPatchFileInfos = GetPatchFileInfoSrv.GetClientPatchFilesInfoDic();
 
-            List<string> sbPatchSyncLastExecuteSql = new List<string>();
-            List<string> sbInstalledStateLastExecuteSql = new List<string>();
+            List<string> lstPatchSyncLastExecuteSql = new List<string>();
+            List<string> lstInstalledStateLastExecuteSql = new List<string>();
 
             // 调用服务端服务同步无法拦截的文件到客户端临时目录
             ShowSyncInfoAndReportProgress("处理无法拦截的文件", 40);
             // This runs first, and its failure returns before any queued SQL executes or the guid
             // is written.
-            if (!SyncUnableInterceptPatchFiles(strAppServer, fileInfoData, clientPatchFileInfos, sbPatchSyncLastExecuteSql, out errMsg))
+            if (!SyncUnableInterceptPatchFiles(strAppServer, fileInfoData, clientPatchFileInfos, lstPatchSyncLastExecuteSql, out errMsg))
             {
                 return false;
             }
@@ -245,7 +245,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                     Dictionary<string, string> dicPath = new Dictionary<string, string>();
                     // 无论是第一次同步还是增量同步
                     // 都将NewOrInterfaceChangeRegistryFiles中的数据清除掉后重新插入
-                    sbPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeRegistryFiles;", new object[0]));
+                    lstPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeRegistryFiles;", new object[0]));
 
                     // These types also get a row in NewOrInterfaceChangeRegistryFiles. Other new
                     // or interface-changed types only get a row in NewOrInterfaceChangeFiles.
@@ -274,10 +274,10 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         if (!dicPath.ContainsKey(strPath))
                         {
                             // 客户端不存在或版本不同那么就覆盖
-                            sbPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
-                            sbPatchSyncLastExecuteSql.Add(string.Format("Insert into PatchInstalledFiles(cPath,cPatchVersion,cIsNotIntercept) values('{0}','{1}','{2}');", SqlText(strPath), SqlText(strPatchVersion), SqlText(fileInfo["cIsNotIntercept"])));
+                            lstPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
+                            lstPatchSyncLastExecuteSql.Add(string.Format("Insert into PatchInstalledFiles(cPath,cPatchVersion,cIsNotIntercept) values('{0}','{1}','{2}');", SqlText(strPath), SqlText(strPatchVersion), SqlText(fileInfo["cIsNotIntercept"])));
                             // 已安装里的也设置为未安装状态
-                            sbInstalledStateLastExecuteSql.Add(string.Format("Delete from InstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
+                            lstInstalledStateLastExecuteSql.Add(string.Format("Delete from InstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
                         }
 
                         if (fileInfo["cIsNewAdd"].ToString() == "true" || fileInfo["cIsInerfaceChange"].ToString() == "true")
@@ -287,8 +287,8 @@ namespace peldavik.U8.IntelInstall.Patchsync
                             {
                                 if (!dicPath.ContainsKey(strPath))
                                 {
-                                    sbPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
-                                    sbPatchSyncLastExecuteSql.Add(string.Format("INSERT INTO NewOrInterfaceChangeFiles "
+                                    lstPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
+                                    lstPatchSyncLastExecuteSql.Add(string.Format("INSERT INTO NewOrInterfaceChangeFiles "
                                     + "(cFileName,cPath,cType,cDeployType,cVersion,cFilesuffix,cFileVersion) VALUES"
                                     + "('{0}','{1}','{2}','{3}','{4}','{5}','{6}');",
                                     SqlText(fileInfo["cFileName"]), SqlText(fileInfo["cPath"]), SqlText(fileInfo["cType"]), SqlText(fileInfo["cDeployType"]),
@@ -299,8 +299,8 @@ namespace peldavik.U8.IntelInstall.Patchsync
                             {
                                 if (!dicPath.ContainsKey(strPath))
                                 {
-                                    sbPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
-                                    sbPatchSyncLastExecuteSql.Add(string.Format("INSERT INTO NewOrInterfaceChangeFiles "
+                                    lstPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeFiles where cPath='{0}' COLLATE NOCASE;", SqlText(strPath)));
+                                    lstPatchSyncLastExecuteSql.Add(string.Format("INSERT INTO NewOrInterfaceChangeFiles "
                                     + "(cFileName,cPath,cType,cDeployType,cVersion,cFilesuffix,cFileVersion) VALUES"
                                     + "('{0}','{1}','{2}','{3}','{4}','{5}','{6}');",
                                     SqlText(fileInfo["cFileName"]), SqlText(fileInfo["cPath"]), SqlText(fileInfo["cType"]), SqlText(fileInfo["cDeployType"]),
@@ -309,7 +309,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
 
                                 // This insert is not guarded by dicPath, so each row with a
                                 // repeated path adds its own registry row.
-                                sbPatchSyncLastExecuteSql.Add(string.Format("INSERT INTO NewOrInterfaceChangeRegistryFiles "
+                                lstPatchSyncLastExecuteSql.Add(string.Format("INSERT INTO NewOrInterfaceChangeRegistryFiles "
                                 + "(cFileName,cPath,cType,cDeployType,cProgID,cProgInterfaceClassID,"
                                 + "cProgName,cInterfaceName,cVersion,cVersionID,cFilesuffix,cFileVersion) VALUES"
                                 + "('{0}','{1}','{2}','{3}','{4}','{5}',"
@@ -336,7 +336,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
             // Deletes for paths the server no longer lists are queued after the inserts. They
             // touch only paths absent from the server list, so they cannot undo an insert made
             // above.
-            SyncUnloadPatch(fileInfoData, clientPatchFileInfos, sbPatchSyncLastExecuteSql, sbInstalledStateLastExecuteSql);
+            SyncUnloadPatch(fileInfoData, clientPatchFileInfos, lstPatchSyncLastExecuteSql, lstInstalledStateLastExecuteSql);
             Trace.WriteLine("服务端卸载补丁的情况处理结束");
 
             // 完成补丁同步并更新本地补丁数据
@@ -344,9 +344,9 @@ namespace peldavik.U8.IntelInstall.Patchsync
             Trace.WriteLine("开始更新客户端补丁同步数据");
             // The patch-sync batch runs before the installed-state batch. If it fails, installed
             // state and the registry guid stay unchanged.
-            if (sbPatchSyncLastExecuteSql.Count > 0)
+            if (lstPatchSyncLastExecuteSql.Count > 0)
             {
-                if (!DataAccess.Excute(DataAccess.PatchSyncDataSource, sbPatchSyncLastExecuteSql))
+                if (!DataAccess.Excute(DataAccess.PatchSyncDataSource, lstPatchSyncLastExecuteSql))
                 {
                     return false;
                 }
@@ -355,9 +355,9 @@ namespace peldavik.U8.IntelInstall.Patchsync
 
             ShowSyncInfoAndReportProgress("结束更新客户端补丁同步数据，开始更新已安装文件数据", 80);
             Trace.WriteLine("开始更新已安装文件数据");
-            if (sbInstalledStateLastExecuteSql.Count > 0 && Functions.IsSmartClient())
+            if (lstInstalledStateLastExecuteSql.Count > 0 && Functions.IsSmartClient())
             {
-                if (!DataAccess.Excute(DataAccess.InstalledStateDataSource, sbInstalledStateLastExecuteSql))
+                if (!DataAccess.Excute(DataAccess.InstalledStateDataSource, lstInstalledStateLastExecuteSql))
                 {
                     return false;
                 }
@@ -379,7 +379,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
         }
 
         // 同步客户端的补丁文件，对于同步服务端没有的但客户端存在的文件均删掉其记录
-        private void SyncUnloadPatch(DataTable fileInfoData, Dictionary<string, string> clientPatchFileInfos, List<string> sbPatchSyncLastExecuteSql, List<string> sbInstalledStateLastExecuteSql)
+        private void SyncUnloadPatch(DataTable fileInfoData, Dictionary<string, string> clientPatchFileInfos, List<string> lstPatchSyncLastExecuteSql, List<string> lstInstalledStateLastExecuteSql)
         {
             // 获取服务端补丁文件信息
             Dictionary<string, string> serverPatchFileInfos = Functions.ConvertDataRowsToDic(fileInfoData.Select("bFromClient='false'"), "cPath", "cPatchVersion");
@@ -388,17 +388,17 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 if (!serverPatchFileInfos.ContainsKey(path))
                 {
                     // 补丁文件同步信息需要立即删掉
-                    sbPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(path)));
+                    lstPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(path)));
                     if (Functions.IsSmartClient())
                     {
                         // 已安装文件立即删掉
-                        sbInstalledStateLastExecuteSql.Add(string.Format("Delete from InstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(path)));
+                        lstInstalledStateLastExecuteSql.Add(string.Format("Delete from InstalledFiles where cPath='{0}' COLLATE NOCASE;", SqlText(path)));
                     }
                 }
             }
         }
 
-        private bool SyncUnableInterceptPatchFiles(string strAppServer, DataTable fileInfoData, Dictionary<string, string> clientPatchFileInfos, List<string> sbPatchSyncLastExecuteSql, out string errMsg)
+        private bool SyncUnableInterceptPatchFiles(string strAppServer, DataTable fileInfoData, Dictionary<string, string> clientPatchFileInfos, List<string> lstPatchSyncLastExecuteSql, out string errMsg)
         {
             errMsg = string.Empty;
             Trace.WriteLine("SyncUnableInterceptPatchFiles begin");
@@ -499,8 +499,8 @@ namespace peldavik.U8.IntelInstall.Patchsync
                     else
                     {
                         // 编写脚本也就是把补丁文件信息更新插入到补丁文件清单中
-                        sbPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}'  COLLATE NOCASE;", SqlText(strPath)));
-                        sbPatchSyncLastExecuteSql.Add(string.Format("Insert into PatchInstalledFiles(cPath,cPatchVersion,cIsNotIntercept) values('{0}','{1}','{2}');", SqlText(strPath), SqlText(strPatchVersion), SqlText(fileInfo["cIsNotIntercept"])));
+                        lstPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}'  COLLATE NOCASE;", SqlText(strPath)));
+                        lstPatchSyncLastExecuteSql.Add(string.Format("Insert into PatchInstalledFiles(cPath,cPatchVersion,cIsNotIntercept) values('{0}','{1}','{2}');", SqlText(strPath), SqlText(strPatchVersion), SqlText(fileInfo["cIsNotIntercept"])));
                     }
                     lstRow.Add(fileInfo);
                 }
