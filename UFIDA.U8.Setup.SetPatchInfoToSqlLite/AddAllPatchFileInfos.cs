@@ -793,9 +793,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                     else
                     {
                         SQLiteConnection dbConnection = connectToDatabase(m_mypathfilepath);
-                        string addSql = "delete from InstallAllFileList where cPatchName=?";
-                        Console.WriteLine(addSql);
-                        SQLiteCommand command = CreateSqlCommand(addSql, dbConnection, SpidName);
+                        string deleteSql = "delete from InstallAllFileList where cPatchName=?";
+                        Console.WriteLine(deleteSql);
+                        SQLiteCommand command = CreateSqlCommand(deleteSql, dbConnection, SpidName);
                         command.ExecuteNonQuery();
                     }
                 }
@@ -834,9 +834,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
             SQLiteConnection dbConnection = connectToDatabase(m_mypathfilepath);
             // The NOT IN list holds one "?" per kept file name, bound after the patch name. Rows
             // of this patch whose file name is in the keep-list survive this delete.
-            string addSql = "delete from  installallfilelist where cPatchName=? AND cFileName NOT IN (" + cfilename + ")";
-            Console.WriteLine(addSql);
-            SQLiteCommand command = CreateSqlCommand(addSql, dbConnection, deleteValues.ToArray());
+            string deleteSql = "delete from  installallfilelist where cPatchName=? AND cFileName NOT IN (" + cfilename + ")";
+            Console.WriteLine(deleteSql);
+            SQLiteCommand command = CreateSqlCommand(deleteSql, dbConnection, deleteValues.ToArray());
             command.ExecuteNonQuery();
             this.UpdateMinCpatchVersion(SpidName, hyconfigfiles);
         }
