@@ -121,8 +121,6 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         {
             try
             {
-                string localPatchDir = GetU8softroot() + @"\3rdPrograms\UFFileInformation";
-
                 UninstallFileinfoBySpidNameForMySqlLite(m_pathnamespid);
             }
             catch (Exception ex)
@@ -306,11 +304,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
 
         public void FillTable(string m_myfile)
         {
-            string xmlfilepath = m_myfile;
-
             XmlDocument xmldoc = new XmlDocument();
 
-            xmldoc.Load(xmlfilepath);
+            xmldoc.Load(m_myfile);
             XmlNodeList xmlnodelist = xmldoc.SelectNodes("SourceFileConfig/Fileinfos/fileinfo");
             foreach (XmlNode node in xmlnodelist)
             {
@@ -393,8 +389,6 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 addSql += ")";
                 object[] addValues = new object[] { Guid.NewGuid().ToString(), cFileName, cFileID, cPath, cType, cDeployType, cFilesuffix, cProgID, cProgInterfaceClassID, cProgName, cInterfaceName, cVersion, cVersionID, cFileVersion, cPatchName, cFilePath, cPatchVersion, 0, 0, 0 };
 
-                string mytablefilesql = "";
-                StringBuilder mynotadd = new StringBuilder();
                 // && binds tighter than ||. This branch is taken when there is no class ID and at
                 // least one of the program or interface names is empty.
                 if (cProgInterfaceClassID == "" && cProgName == "" || cProgInterfaceClassID == "" && cInterfaceName == "")
@@ -449,11 +443,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
 
         public void FillTableFileIncrease(string m_myfile)
         {
-            string xmlfilepath = m_myfile;
-
             XmlDocument xmldoc = new XmlDocument();
 
-            xmldoc.Load(xmlfilepath);
+            xmldoc.Load(m_myfile);
             XmlNodeList xmlnodelist = xmldoc.SelectNodes("SourceFileConfig/Fileinfos/fileinfo");
             foreach (XmlNode node in xmlnodelist)
             {
@@ -626,11 +618,9 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
 
         public void FillTableFileInterfaceChange(string xmlfilepath)
         {
-            string m_thisfile = xmlfilepath;
-
             XmlDocument xmldoc = new XmlDocument();
 
-            xmldoc.Load(m_thisfile);
+            xmldoc.Load(xmlfilepath);
             XmlNodeList xmlnodelist = xmldoc.SelectNodes("SourceFileConfig/Fileinfos/fileinfo");
             foreach (XmlNode node in xmlnodelist)
             {
@@ -809,8 +799,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         }
         private void UninstallFileinfoBySpidNameHyProductForMySqlLite(string SpidName)
         {
-            List<string> hyconfigfiles = new List<string>();
-            hyconfigfiles = ReadNoDeleteFileList();
+            List<string> hyconfigfiles = ReadNoDeleteFileList();
             // With an empty or missing keep-list nothing is deleted for an HY- patch, because the
             // NOT IN delete below needs at least one name.
             if (hyconfigfiles.Count == 0)
@@ -953,9 +942,8 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         }
         public void FillSmartclientTable(string m_filepath)
         {
-            string m_thisfile = m_filepath;
             XmlDocument xmldoc = new XmlDocument();
-            xmldoc.Load(m_thisfile);
+            xmldoc.Load(m_filepath);
             XmlNodeList xmlnodelist = xmldoc.SelectNodes("SourceFileConfig/Fileinfos/fileinfo");
             foreach (XmlNode node in xmlnodelist)
             {
@@ -1032,10 +1020,8 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
                 addSql += ")";
                 object[] addValues = new object[] { Guid.NewGuid().ToString(), cFileName, cFileID, cPath, cType, cDeployType, cFilesuffix, cProgID, cProgInterfaceClassID, cProgName, cInterfaceName, cVersion, cVersionID, cFileVersion, cPatchName, cFilePath, cPatchVersion, 0, 0, 1 };
 
-                string mytablefilesql = "";
                 // The installed-state lookup matches on path only.
                 string mysql = "select COUNT(*) as COUNT from installedfiles where cPath=? and bState=1 ";
-                StringBuilder mynotadd = new StringBuilder();
                 if (cProgInterfaceClassID == "" && cProgName == "" || cProgInterfaceClassID == "" && cInterfaceName == "")
                 {
                     string isfile_sql = "select COUNT(*) as COUNT from InstallAllFileList where cPath=? and Ctype=? and cDeployType=?";
@@ -1161,8 +1147,7 @@ namespace UFIDA.U8.Setup.SetPatchInfoToSqlLite
         {
             bool m_return = false;
             SQLiteConnection dbConnection = connectToDatabase(m_mypathfilepath);
-            string mysql = m_sql;
-            SQLiteCommand command = CreateSqlCommand(mysql, dbConnection, values);
+            SQLiteCommand command = CreateSqlCommand(m_sql, dbConnection, values);
             SQLiteDataReader reader = command.ExecuteReader();
             while (reader.Read())
             {
