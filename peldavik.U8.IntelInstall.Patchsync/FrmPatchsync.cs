@@ -239,13 +239,12 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 {
                     string strPath = string.Empty;
                     string strPatchVersion = string.Empty;
-                    string strServerPath = string.Empty;
                     string strType;
                     // 用于存储是否存在相同路径，如果存在相同路径那么就跳过
                     Dictionary<string, string> dicPath = new Dictionary<string, string>();
                     // 无论是第一次同步还是增量同步
                     // 都将NewOrInterfaceChangeRegistryFiles中的数据清除掉后重新插入
-                    lstPatchSyncLastExecuteSql.Add(string.Format("DELETE FROM NewOrInterfaceChangeRegistryFiles;", new object[0]));
+                    lstPatchSyncLastExecuteSql.Add("DELETE FROM NewOrInterfaceChangeRegistryFiles;");
 
                     // These types also get a row in NewOrInterfaceChangeRegistryFiles. Other new
                     // or interface-changed types only get a row in NewOrInterfaceChangeFiles.
@@ -426,7 +425,6 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 lstExclude.Add(@"target\smartclient\unableinterceptfilessync.exe");
 
                 string strPath = string.Empty;
-                string strServerFilePath = string.Empty;
                 string strClientFile = string.Empty;
                 string strPatchVersion = string.Empty;
                 string strTmpPath = Functions.TempDir;
@@ -604,8 +602,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
             if (DialogResult != DialogResult.No)
             {
                 string strErrMsg = string.Empty;
-                IntPtr hWmd = IntPtr.Zero;
-                if (!Functions.CopyUnableInterceptFilesToRightPath(_strAccId, _strUserID, _strPassword, _strDateTime, _strAppServer, _strLanguage, hWmd, out strErrMsg))
+                if (!Functions.CopyUnableInterceptFilesToRightPath(_strAccId, _strUserID, _strPassword, _strDateTime, _strAppServer, _strLanguage, IntPtr.Zero, out strErrMsg))
                 {
                     _errMsg = strErrMsg;
                     DialogResult = DialogResult.No;

@@ -30,8 +30,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Service
             result.SendTimeout = new TimeSpan(0, 20, 0);
 
             var compactMessage = new CompactMessageEncodingBindingElement();
-            BinaryMessageEncodingBindingElement binary = null;
-            binary = new BinaryMessageEncodingBindingElement();
+            BinaryMessageEncodingBindingElement binary = new BinaryMessageEncodingBindingElement();
             binary.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
             binary.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
             compactMessage.InnerBindingElement = binary;
@@ -70,7 +69,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Service
         }
         public bool IsPendingFileRenameOperations()
         {
-            return base.Channel.GetAppServerPatchGuid().Split(new string[] { "(####)" }, StringSplitOptions.None)[1] == "1" ? true : false;
+            return base.Channel.GetAppServerPatchGuid().Split(new string[] { "(####)" }, StringSplitOptions.None)[1] == "1";
         }
     }
 }
